@@ -47,10 +47,10 @@ namespace SatExample
             string retornoVenda = (string)await sat.WorkEnviarDadosVenda(venda);
             Console.WriteLine(retornoVenda);
 
-            //A chave do CF-e vem no retorno da venda, após sessão, código e mensagem
+            //A chave de consulta do CF-e é o nono campo do retorno do equipamento, que vem após o "1|" do wrapper
             string[] campos = retornoVenda.Split('|');
             dynamic cancelamento = await Entrada(sat, args[0]);
-            cancelamento.chave = campos.Length > 4 ? campos[4] : "";
+            cancelamento.chave = campos.Length > 9 ? campos[9] : "";
             cancelamento.dadosCancelamento = LerXml(args[5]);
             Console.WriteLine(await sat.WorkCancelarUltimaVenda(cancelamento));
 

@@ -3,6 +3,9 @@
  * Não é a biblioteca do fabricante: foi escrita a partir do que CommunicationDll.cs chama e espera,
  * para que o wrapper funcione sem o equipamento. Exporta só as seis funções que o wrapper chama;
  * cada uma devolve um texto UTF-8 separado por '|': sessão|código de cinco dígitos|mensagem|...
+ * A venda e o cancelamento seguem a ordem de campos do SAT: sessão|EEEEE|CCCC|mensagem|cod|
+ * mensagemSEFAZ|arquivoCFeSAT|timeStamp|chaveConsulta|valorTotalCFe|CPFCNPJValue|assinaturaQRCODE
+ * (aqui só a chave de consulta é preenchida).
  * O estado (código de ativação, chave da última venda) vive no processo.
  */
 #include <stdio.h>
@@ -62,7 +65,7 @@ char *EnviarDadosVenda(int numeroSessao, const char *codigoDeAtivacao, const cha
     else
     {
         snprintf(ultimaChave, sizeof ultimaChave, "%044llu", ++vendasEmitidas);
-        snprintf(resposta, sizeof resposta, "%d|06000|Emitido com sucesso.|%s", numeroSessao, ultimaChave);
+        snprintf(resposta, sizeof resposta, "%d|06000|0000|Emitido com sucesso.|||||%s|||", numeroSessao, ultimaChave);
     }
     return resposta;
 }
@@ -75,7 +78,7 @@ char *CancelarUltimaVenda(int numeroSessao, const char *codigoDeAtivacao, const 
         snprintf(resposta, sizeof resposta, "%d|07007|Chave não corresponde à última venda.||", numeroSessao);
     else
     {
-        snprintf(resposta, sizeof resposta, "%d|07000|Cupom cancelado com sucesso.|%s", numeroSessao, ultimaChave);
+        snprintf(resposta, sizeof resposta, "%d|07000|0000|Cupom cancelado com sucesso.|||||%s|||", numeroSessao, ultimaChave);
         ultimaChave[0] = '\0';
     }
     return resposta;

@@ -101,14 +101,14 @@ namespace SatCfe.Core.Tests
         public async Task EnviaVenda()
         {
             await Ativar();
-            Assert.Matches(@"^1\|6\|06000\|[^|]*\|\d{44}$", await Vender(Codigo));
+            Assert.Matches(@"^1\|6\|06000\|0000\|[^|]*\|\|\|\|\|\d{44}\|\|\|$", await Vender(Codigo));
         }
 
         [Fact]
         public async Task CancelaUltimaVenda()
         {
             await Ativar();
-            string chave = (await Vender(Codigo)).Split('|')[4];
+            string chave = (await Vender(Codigo)).Split('|')[9];
             Assert.StartsWith("1|7|07000|", await Cancelar(Codigo, " " + chave));
         }
 
@@ -126,7 +126,7 @@ namespace SatCfe.Core.Tests
         public async Task RecusaCodigoDeAtivacaoErrado()
         {
             await Ativar();
-            string chave = (await Vender(Codigo)).Split('|')[4];
+            string chave = (await Vender(Codigo)).Split('|')[9];
             Assert.StartsWith("0|5|13001|", (string)await sat.WorkAssociarAssinatura(Entrada(5, "errado")));
             Assert.StartsWith("0|3|10001|", (string)await sat.WorkConsultarStatusOperacional(Entrada(3, "errado")));
             Assert.StartsWith("0|6|06001|", await Vender("errado"));
@@ -137,8 +137,8 @@ namespace SatCfe.Core.Tests
         public async Task SoCancelaAUltimaVenda()
         {
             await Ativar();
-            string primeira = (await Vender(Codigo)).Split('|')[4];
-            string segunda = (await Vender(Codigo)).Split('|')[4];
+            string primeira = (await Vender(Codigo)).Split('|')[9];
+            string segunda = (await Vender(Codigo)).Split('|')[9];
             Assert.StartsWith("0|7|07", await Cancelar(Codigo, primeira));
             Assert.StartsWith("1|7|07000|", await Cancelar(Codigo, segunda));
             Assert.StartsWith("0|7|07", await Cancelar(Codigo, segunda));
