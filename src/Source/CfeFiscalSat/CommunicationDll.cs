@@ -445,7 +445,7 @@ namespace SatCfe.Core
         /// </summary>
         string ConvertUTF8Homologacao(string retorno)
         {
-            var utfBytes = System.Text.Encoding.UTF8.GetBytes(retorno);
+            var utfBytes = Encoding.UTF8.GetBytes(retorno);
             var msgUtf8 = Encoding.UTF8.GetString(utfBytes);
 
             return msgUtf8;
@@ -463,7 +463,7 @@ namespace SatCfe.Core
 
             try
             {
-                string retorno = Marshal.PtrToStringAnsi(ConsultarSAT((int)numeroSessao));
+                string retorno = Marshal.PtrToStringAnsi(ConsultarSAT(numeroSessao));
 
                 if (string.IsNullOrEmpty(retorno))
                     return string.Format("0|{0}|99999|Retorno da DLL SAT-CFe inválido.||", numeroSessao);
