@@ -169,8 +169,7 @@ namespace SatCfe.Core
         public async Task<object> WorkConsultarSat(dynamic numeroSessao)
         {
             //Verifica a existência da dll SAT-CFe instalada
-            bool EncontrouDll = this.EncontrouDll();
-            if (EncontrouDll == false)
+            if (EncontrouDll() == false)
                 return string.Format("0|{0}|99999|DLL do SAT-CFe não encontrada.||", numeroSessao);
 
             try
@@ -208,8 +207,7 @@ namespace SatCfe.Core
             dynamic cUf = input.cUf;
 
             //Verifica a existência da dll SAT-CFe instalada
-            bool EncontrouDll = this.EncontrouDll();
-            if (EncontrouDll == false)
+            if (EncontrouDll() == false)
                 return string.Format("0|{0}|99999|DLL do SAT-CFe não encontrada.||", numeroSessao);
 
             //Verifica se informou o código de ativação
@@ -251,8 +249,7 @@ namespace SatCfe.Core
             dynamic assinaturaCnpj = input.assinaturaCnpj;
 
             //Verifica a existência da dll SAT-CFe instalada
-            bool EncontrouDll = this.EncontrouDll();
-            if (EncontrouDll == false)
+            if (EncontrouDll() == false)
                 return string.Format("0|{0}|99999|DLL do SAT-CFe não encontrada.||", numeroSessao);
 
             //Verifica se informou o código de ativação
@@ -289,8 +286,7 @@ namespace SatCfe.Core
             dynamic codigoDeAtivacao = input.codigoDeAtivacao;
 
             //Verifica a existência da dll SAT-CFe instalada
-            bool EncontrouDll = this.EncontrouDll();
-            if (EncontrouDll == false)
+            if (EncontrouDll() == false)
                 return string.Format("0|{0}|99999|DLL do SAT-CFe não encontrada.||", numeroSessao);
 
             //Verifica se informou o código de ativação
@@ -330,8 +326,7 @@ namespace SatCfe.Core
             dynamic dadosVenda = input.dadosVenda;
 
             //Verifica a existência da dll SAT-CFe instalada
-            bool EncontrouDll = this.EncontrouDll();
-            if (EncontrouDll == false)
+            if (EncontrouDll() == false)
                 return string.Format("0|{0}|99999|DLL do SAT-CFe não encontrada.||", numeroSessao);
 
             //Verifica se informou o código de ativação
@@ -372,8 +367,7 @@ namespace SatCfe.Core
             dynamic dadosCancelamento = input.dadosCancelamento;
 
             //Verifica a existência da dll SAT-CFe instalada
-            bool EncontrouDll = this.EncontrouDll();
-            if (EncontrouDll == false)
+            if (EncontrouDll() == false)
                 return string.Format("0|{0}|99999|DLL do SAT-CFe não encontrada.||", numeroSessao);
 
             //Verifica se informou o código de ativação
@@ -457,8 +451,7 @@ namespace SatCfe.Core
         public string WorkConsultarSatHomologacao(int numeroSessao)
         {
             //Verifica a existência da dll SAT-CFe instalada
-            bool EncontrouDll = this.EncontrouDll();
-            if (EncontrouDll == false)
+            if (EncontrouDll() == false)
                 return string.Format("0|{0}|99999|DLL do SAT-CFe não encontrada.||", numeroSessao);
 
             try
