@@ -1,7 +1,6 @@
 using System.Dynamic;
 using System.IO;
 using System.Threading.Tasks;
-using SatCfe.Core;
 using Xunit;
 
 namespace SatCfe.Core.Tests

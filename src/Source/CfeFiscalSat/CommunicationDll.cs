@@ -226,7 +226,7 @@ namespace SatCfe.Core
                 string[] response = retorno.Split('|');
 
                 //04000 -> Retorno OK
-                //04006 -> Equipamento Já Ataivo
+                //04006 -> Equipamento Já Ativo
                 if (response[1].Equals("04000") || response[1].Equals("04006"))
                     return string.Format("1|{0}", retorno);
                 else
